@@ -1,0 +1,9 @@
+namespace UninstallSelmeNix_WPF.Utils
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class Utility
+    {
+    }
+}
