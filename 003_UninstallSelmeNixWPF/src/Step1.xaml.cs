@@ -21,7 +21,7 @@ public partial class Step1 : UserControl
     private string appName;
     private string baseUrl;
 
-    public event Action UninstallFinished;
+    public event System.Action UninstallFinished;
     
     private string licenseFilePath = "";
     private string installPath = "";

@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace Security.Tests;
+
+// Runs the built Updater with a new temporary folder as its current folder: ProgramFiles is ""
+// on Linux, so "<AppName>/Versions/..." resolves under that folder.
+public class UpdaterTests
+{
+    private readonly string work = Directory.CreateTempSubdirectory("updater").FullName;
+
+    private string RunUpdater(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Updater.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    private void WriteScript(string path, string marker)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, $"#!/bin/sh\necho ran > \"{Path.Combine(work, marker)}\"\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
+    private void WriteFile(string relativePath, string content)
+    {
+        string path = Path.Combine(work, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+    }
+
+    [Fact]
+    public void Update_CopiesVersionFiles_RunsSupportBatch_AndRestartsTheApp()
+    {
+        WriteFile("App/a.txt", "old");
+        WriteFile("App/Versions/2.0/Files/a.txt", "new");
+        WriteFile("App/Versions/2.0/Files/sub/b.txt", "b");
+        WriteScript(Path.Combine(work, "App/Versions/2.0/UpdateSupport/setup.bat"), "support.marker");
+        WriteScript(Path.Combine(work, "App/App.exe"), "restart.marker");
+
+        RunUpdater("App", "2.0", "setup.bat");
+
+        Assert.Equal("new", File.ReadAllText(Path.Combine(work, "App/a.txt")));
+        Assert.Equal("b", File.ReadAllText(Path.Combine(work, "App/sub/b.txt")));
+        Assert.True(File.Exists(Path.Combine(work, "support.marker")));
+        var restarted = Stopwatch.StartNew();
+        while (!File.Exists(Path.Combine(work, "restart.marker")) && restarted.ElapsedMilliseconds < 5000)
+        {
+            Thread.Sleep(100);
+        }
+        Assert.True(File.Exists(Path.Combine(work, "restart.marker")));
+    }
+
+    [Fact]
+    public void Update_RefusesAVersionThatLeavesVersions()
+    {
+        WriteFile("App/a.txt", "old");
+        WriteFile("App/x/Files/a.txt", "new");
+
+        string output = RunUpdater("App", "../x", "none");
+
+        Assert.Contains("Error: invalid version or update support path.", output);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(work, "App/a.txt")));
+    }
+}
