@@ -11,6 +11,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using UninstallSelmeNix_WPF.Models;
+using SelmeNix.Models;
 using UninstallSelmeNix_WPF.Utils;
 using SelmeNix.Utils;
 

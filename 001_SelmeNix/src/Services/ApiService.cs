@@ -24,6 +24,11 @@ namespace SelmeNix.Services
         private RestClient _client;
         private string token = "";
 
+        /// <summary>
+        /// The cloud service's address: APP_API_URL, as the uninstaller names it, else the default.
+        /// </summary>
+        private static string BaseUrl => Environment.GetEnvironmentVariable("APP_API_URL") ?? "https://api.vendor.example";
+
         public class WhitelistItem
         {
             public string Text_Data { get; set; }
@@ -86,7 +91,7 @@ namespace SelmeNix.Services
             token = _token;
             // The bearer header is fixed when the client is built, so it is the only place the
             // token reaches requests. Changing the token field alone does not affect calls.
-            _client = new RestClient("https://api.vendor.example");
+            _client = new RestClient(BaseUrl);
             _client.AddDefaultHeader("Authorization", "Bearer " + token);
         }
 
@@ -99,7 +104,7 @@ namespace SelmeNix.Services
             // The header is tied to the client instance, so a fresh client is the only way to swap
             // the bearer token. A call already running on the old client may fail once it is
             // disposed.
-            _client = new RestClient("https://api.vendor.example");
+            _client = new RestClient(BaseUrl);
             _client.AddDefaultHeader("Authorization", "Bearer " + token);
         }
 
@@ -109,7 +114,7 @@ namespace SelmeNix.Services
             {
                 // Uses a separate client without the bearer header, so login works before any
                 // token exists. It is not disposed here.
-                var client = new RestClient("https://api.vendor.example");
+                var client = new RestClient(BaseUrl);
                 var request = new RestRequest("login", Method.Post);
 
                 // Prepare Basic Auth header

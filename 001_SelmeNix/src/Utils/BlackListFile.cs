@@ -29,6 +29,21 @@ public static class BlackListFile
         }
     }
 
+    // Reloads the user set from its file, then tells which list holds the item.
+    public static LoadWhiteStatus LoadBlackList_AndCheck(HashSet<string> saasBlacklist, HashSet<string> userBlacklist, string type, string item)
+    {
+        LoadUserBlacklist(userBlacklist, type);
+        if (saasBlacklist.Contains(item))
+        {
+            return LoadWhiteStatus.InSaasBlackList;
+        }
+        if (userBlacklist.Contains(item))
+        {
+            return LoadWhiteStatus.InUserBlackList;
+        }
+        return LoadWhiteStatus.NotInWhiteList;
+    }
+
     //ユーザーブラックリストをプロセスのリストに読み込み、削除項目を取り除く関数
     public static void LoadUserBlacklist_DeleteIfNeeded(HashSet<string> userBlacklist, string type, IEnumerable<string> deleteItems)
     {

@@ -63,6 +63,11 @@ namespace SelmeNix.Utils
             return pcId;
         }
 
+        public static string GetOSName()
+        {
+            return RuntimeInformation.OSDescription;
+        }
+
         public static string GetOSVersion()
         {
             OSVERSIONINFOEX osInfo = new OSVERSIONINFOEX();

@@ -26,6 +26,23 @@ namespace SelmeNix.Utils
         }
 
         /// <summary>
+        /// Reloads the user set from its file, then tells which list holds the item.
+        /// </summary>
+        public static LoadWhiteStatus LoadWhiteList_AndCheck(HashSet<string> saasWhitelist, HashSet<string> userWhitelist, string type, string item)
+        {
+            LoadUserWhitelist(userWhitelist, type);
+            if (saasWhitelist.Contains(item))
+            {
+                return LoadWhiteStatus.InSaasWhiteList;
+            }
+            if (userWhitelist.Contains(item))
+            {
+                return LoadWhiteStatus.InUserWhiteList;
+            }
+            return LoadWhiteStatus.NotInWhiteList;
+        }
+
+        /// <summary>
         /// The file is rewritten only when there is something to delete; with no delete items it is
         /// just read.
         /// </summary>

@@ -21,7 +21,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using SelmeNix.Models.SelmeNix.Models;
 using Color = System.Windows.Media.Color;
 using Size = System.Drawing.Size;
 

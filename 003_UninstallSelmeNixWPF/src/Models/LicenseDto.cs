@@ -1,4 +1,4 @@
-namespace UninstallSelmeNix_WPF.Models;
+namespace SelmeNix.Models;
 /// <summary>
 /// Field names match JSON keys exactly when deserialized.
 /// </summary>

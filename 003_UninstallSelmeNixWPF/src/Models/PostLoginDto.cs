@@ -1,4 +1,4 @@
-namespace UninstallSelmeNix_WPF.Models;
+namespace SelmeNix.Models;
 /// <summary>
 /// Response body of login. Property names match the snake_case JSON keys.
 /// </summary>
