@@ -20,12 +20,8 @@ public class UpdaterTests
         return output;
     }
 
-    private void WriteScript(string path, string marker)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, $"#!/bin/sh\necho ran > \"{Path.Combine(work, marker)}\"\n");
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-    }
+    private void WriteScript(string path, string marker) =>
+        TestSupport.WriteScript(path, $"echo ran > \"{Path.Combine(work, marker)}\"");
 
     private void WriteFile(string relativePath, string content)
     {
@@ -48,12 +44,7 @@ public class UpdaterTests
         Assert.Equal("new", File.ReadAllText(Path.Combine(work, "App/a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(work, "App/sub/b.txt")));
         Assert.True(File.Exists(Path.Combine(work, "support.marker")));
-        var restarted = Stopwatch.StartNew();
-        while (!File.Exists(Path.Combine(work, "restart.marker")) && restarted.ElapsedMilliseconds < 5000)
-        {
-            Thread.Sleep(100);
-        }
-        Assert.True(File.Exists(Path.Combine(work, "restart.marker")));
+        Assert.True(TestSupport.WaitForFile(Path.Combine(work, "restart.marker")));
     }
 
     [Fact]
