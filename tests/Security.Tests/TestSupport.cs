@@ -38,16 +38,8 @@ public sealed class FakeCloud : IDisposable
     public void Answer(string path, byte[] body) => answers[path] = (200, body);
 
     /// <summary>Whether a request for the path came within the time.</summary>
-    public bool WaitFor(string path, int milliseconds = 10000)
-    {
-        var waited = Stopwatch.StartNew();
-        while (!Requests.Any(r => r.Split(' ', '?')[1] == path))
-        {
-            if (waited.ElapsedMilliseconds > milliseconds) return false;
-            Thread.Sleep(50);
-        }
-        return true;
-    }
+    public bool WaitFor(string path, int milliseconds = 10000) =>
+        TestSupport.WaitUntil(() => Requests.Any(r => r.Split(' ', '?')[1] == path), milliseconds);
 
     private async Task ServeAsync()
     {
@@ -107,10 +99,17 @@ public static class TestSupport
     }
 
     /// <summary>Whether the file, written by a started program, came within 10 seconds.</summary>
-    public static bool WaitForFile(string path)
+    public static bool WaitForFile(string path) => WaitUntil(() => File.Exists(path));
+
+    /// <summary>Whether the condition held within the time, checked every 50 ms.</summary>
+    public static bool WaitUntil(Func<bool> condition, int milliseconds = 10000)
     {
         var waited = Stopwatch.StartNew();
-        while (!File.Exists(path) && waited.ElapsedMilliseconds < 10000) Thread.Sleep(50);
-        return File.Exists(path);
+        while (!condition())
+        {
+            if (waited.ElapsedMilliseconds > milliseconds) return false;
+            Thread.Sleep(50);
+        }
+        return true;
     }
 }
