@@ -17,7 +17,8 @@ public class DownloadCheckerTests : AgentTest
     {
         using var cloud = new FakeCloud();
         string saasContent = "saas " + Guid.NewGuid(), safeContent = "safe " + Guid.NewGuid();
-        cloud.Answer("whitelist/display", $"[{{\"text_data\":\"{Sha256(saasContent)}\"}}]");
+        string saasHash = Sha256(saasContent), safeHash = Sha256(safeContent);
+        cloud.Answer("whitelist/display", $"[{{\"text_data\":\"{saasHash}\"}}]");
         File.WriteAllText(LicenseService.GetLicenseFilePath(), "{\"companyName\":\"Acme\"}");
         var checker = new DownloadCheckerModel("Acme", new ApiService("token"));
         await checker.LoadWhitelist();
@@ -41,8 +42,8 @@ public class DownloadCheckerTests : AgentTest
             File.WriteAllText(saas, saasContent);
             File.WriteAllText(safe, safeContent);
             string userWhitelist = WhiteListFile.GetUserWhitelistFilePath("antivirus");
-            Assert.True(TestSupport.WaitUntil(() => File.Exists(userWhitelist) && File.ReadAllText(userWhitelist).Contains(Sha256(safeContent))));
-            Assert.False(TestSupport.WaitUntil(() => cloud.Requests.Any(r => r.Contains(Sha256(saasContent))), 1000));
+            Assert.True(TestSupport.WaitUntil(() => File.Exists(userWhitelist) && File.ReadAllText(userWhitelist).Contains(safeHash)));
+            Assert.False(TestSupport.WaitUntil(() => cloud.Requests.Any(r => r.Contains(saasHash)), 1000));
             Assert.True(File.Exists(saas) && File.Exists(safe));
         }
         finally
