@@ -180,10 +180,11 @@ class Program
 
             using (Process process = Process.Start(processStartInfo))
             {
-                // Both pipes are read to the end before WaitForExit, so the child can't block on a
-                // full pipe while this process waits for it to exit.
+                // Standard error is read in the background while standard output is read here, so
+                // the child can't block on either full pipe while this process waits for it to exit.
+                var errorRead = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorRead.Result;
                 process.WaitForExit();
 
                 if (!string.IsNullOrWhiteSpace(output))
@@ -218,8 +219,9 @@ class Program
 
             using (Process process = Process.Start(processStartInfo))
             {
+                var errorRead = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorRead.Result;
                 process.WaitForExit();
 
                 if (!string.IsNullOrWhiteSpace(output))

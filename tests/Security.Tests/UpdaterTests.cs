@@ -15,9 +15,10 @@ public class UpdaterTests
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Updater.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output;
+        var output = process.StandardOutput.ReadToEndAsync();
+        // An updater that hangs is ended, so that the test fails instead of waiting for ever.
+        if (!process.WaitForExit(30000)) process.Kill(true);
+        return output.Result;
     }
 
     private void WriteScript(string path, string marker) =>
@@ -44,6 +45,18 @@ public class UpdaterTests
         Assert.Equal("new", File.ReadAllText(Path.Combine(work, "App/a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(work, "App/sub/b.txt")));
         Assert.True(File.Exists(Path.Combine(work, "support.marker")));
+        Assert.True(TestSupport.WaitForFile(Path.Combine(work, "restart.marker")));
+    }
+
+    [Fact]
+    public void Update_RestartsTheApp_AfterASupportBatchThatWritesMuchToStandardError()
+    {
+        WriteFile("App/Versions/2.0/Files/a.txt", "new");
+        TestSupport.WriteScript(Path.Combine(work, "App/Versions/2.0/UpdateSupport/setup.bat"), "yes error | head -n 50000 >&2");
+        WriteScript(Path.Combine(work, "App/App.exe"), "restart.marker");
+
+        RunUpdater("App", "2.0", "setup.bat");
+
         Assert.True(TestSupport.WaitForFile(Path.Combine(work, "restart.marker")));
     }
 
