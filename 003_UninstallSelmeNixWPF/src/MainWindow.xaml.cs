@@ -72,6 +72,9 @@ rmdir /s /q ""{currentDirectory}""
             Process.Start(new ProcessStartInfo
             {
                 FileName = batchFilePath,
+                // Not the program folder, which the constructor made current: a folder in use as a
+                // working directory can't be removed.
+                WorkingDirectory = Path.GetTempPath(),
                 CreateNoWindow = true,
                 UseShellExecute = false,
             });

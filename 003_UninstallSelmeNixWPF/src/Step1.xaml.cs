@@ -71,9 +71,8 @@ public partial class Step1 : UserControl
             // Thread.Sleep blocks the UI thread for 2 seconds.
             Thread.Sleep(2000);
             txtProgress.Text = "Getting token..." + Environment.NewLine;
-            // Basic auth is "user:password" in Base64. Encoding.ASCII turns non-ASCII characters
-            // into '?'.
-            var byteArray = Encoding.ASCII.GetBytes($"{userName}:{password}");
+            // Basic auth is "user:password" in Base64, of its UTF-8 bytes.
+            var byteArray = Encoding.UTF8.GetBytes($"{userName}:{password}");
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
 
             // The login request has no body; the credentials travel only in the header.
@@ -90,7 +89,7 @@ public partial class Step1 : UserControl
             }
 
             // If the body is JSON null, obj is null and the next line throws a
-            // NullReferenceException, which the catch below does not handle.
+            // NullReferenceException, which the catch below reports.
             PostLoginDto? obj = JsonConvert.DeserializeObject<PostLoginDto>(result);
             string? access_token = obj!.access_token;
             string? companyName = obj!.company_name;
@@ -106,8 +105,7 @@ public partial class Step1 : UserControl
             // From here on the bearer token replaces the Basic header on every request from this
             // client.
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", access_token);
-            // companyName is inserted without URL encoding, so spaces or '&' change the query.
-            var responseGetCompany = await client.GetAsync($"get-company?company_name={companyName}");
+            var responseGetCompany = await client.GetAsync($"get-company?company_name={Uri.EscapeDataString(companyName ?? "")}");
 
             
             string resultCompany = await responseGetCompany.Content.ReadAsStringAsync();
@@ -129,17 +127,17 @@ public partial class Step1 : UserControl
             txtProgress.Text += "Company name: " + company_name + Environment.NewLine;
 
             txtProgress.Text += "Removing registry key..." + Environment.NewLine;
-            // DeleteSubKey throws if the key is missing or cannot be written under HKLM. Neither
-            // case is caught here, and the finished event is then not raised.
+            // A key already gone is passed over. One that cannot be written under HKLM throws, the
+            // catch below reports it, and the finished event is then not raised.
             string appSubKeyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + appName;
-            Registry.LocalMachine.DeleteSubKey(appSubKeyName);
+            Registry.LocalMachine.DeleteSubKey(appSubKeyName, false);
 
             DeleteStartupTask(installPath, appName);
             // Raised only after the key and the task are both removed. MainWindow then moves to
             // step 2.
             UninstallFinished?.Invoke();
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex)
         {
             ShowNotification("Unknown error! Please try again later." + ex.ToString());
         }

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using SelmeNix.Services;
 using SelmeNix.Utils;
+using UninstallSelmeNix_WPF.Core;
 using Xunit;
 
 namespace Security.Tests;
@@ -48,6 +49,17 @@ public class AgentServiceTests : AgentTest
         Assert.True(File.Exists(Path.Combine(versionFolder, "UpdateSupport", "setup.bat")));
         Assert.True(TestSupport.WaitForFile(marker));
         Assert.Equal("SelmeNix 9.0.0 setup.bat", File.ReadAllText(marker).Trim());
+    }
+
+    [Fact]
+    public void ClearFolder_RemovesTheFolderWithItsSubfolders()
+    {
+        Directory.CreateDirectory("old/sub/deeper");
+        File.WriteAllText("old/sub/a.txt", "a");
+
+        InstallPackage.ClearFolder("old");
+
+        Assert.False(Directory.Exists("old"));
     }
 
     [Fact]

@@ -27,8 +27,8 @@ namespace UninstallSelmeNix_WPF.Core
 
             foreach (DirectoryInfo di in dir.GetDirectories())
             {
+                // The recursive call removes the subfolder itself too.
                 ClearFolder(di.FullName);
-                di.Delete();
             }
             // By this point the folder is empty, so a non-recursive delete is enough.
             System.IO.Directory.Delete(folderName);
