@@ -34,6 +34,17 @@ public class ApiServiceTests : AgentTest
     }
 
     [Fact]
+    public async Task SetFeatureStatusesAsync_SendsEveryValueAsItIs()
+    {
+        using var cloud = new FakeCloud();
+
+        await new ApiService("token").SetFeatureStatusesAsync("application", "pc 1", "anti-virus", "off");
+
+        var form = System.Web.HttpUtility.ParseQueryString(cloud.Bodies.Single());
+        Assert.Equal(("pc 1", "anti-virus", "off", "application"), (form["pc_id"], form["feature"], form["field1"], form["app_type"]));
+    }
+
+    [Fact]
     public async Task PostLLM_ReadsTheJsonInsideResponse()
     {
         using var cloud = new FakeCloud();

@@ -33,6 +33,9 @@ public sealed class FakeCloud : IDisposable
 
     public ConcurrentQueue<string> Requests { get; } = new();
 
+    /// <summary>The body of each request, in the order of Requests.</summary>
+    public ConcurrentQueue<string> Bodies { get; } = new();
+
     public void Answer(string path, string body, int status = 200) => answers[path] = (status, Encoding.UTF8.GetBytes(body));
 
     public void Answer(string path, byte[] body) => answers[path] = (200, body);
@@ -56,6 +59,7 @@ public sealed class FakeCloud : IDisposable
             }
             string path = context.Request.Url!.AbsolutePath.TrimStart('/');
             Requests.Enqueue($"{context.Request.HttpMethod} {path}{context.Request.Url.Query}");
+            Bodies.Enqueue(await new StreamReader(context.Request.InputStream).ReadToEndAsync());
             var (status, body) = answers.TryGetValue(path, out var answer) ? answer : (404, Array.Empty<byte>());
             context.Response.StatusCode = status;
             await context.Response.OutputStream.WriteAsync(body);

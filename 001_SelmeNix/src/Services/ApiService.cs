@@ -113,13 +113,13 @@ namespace SelmeNix.Services
             try
             {
                 // Uses a separate client without the bearer header, so login works before any
-                // token exists. It is not disposed here.
-                var client = new RestClient(BaseUrl);
+                // token exists. It is disposed when the call ends.
+                using var client = new RestClient(BaseUrl);
                 var request = new RestRequest("login", Method.Post);
 
                 // Prepare Basic Auth header
                 string encoded = Convert.ToBase64String(
-                    Encoding.ASCII.GetBytes($"{username}:{password}")
+                    Encoding.UTF8.GetBytes($"{username}:{password}")
                 );
                 request.AddHeader("Authorization", "Basic " + encoded);
 
@@ -193,8 +193,8 @@ namespace SelmeNix.Services
         }
 
         /// <summary>
-        /// Returns null on any failure, including a missing or unreadable file, and logs nothing.
-        /// Callers cannot tell a network error from a server rejection.
+        /// Returns null on any failure, including a missing or unreadable file; an exception is
+        /// logged.
         /// </summary>
         public async Task<ExeCheckDto> PostVirusCheck(string filePath, object jsonData)
         {
@@ -219,6 +219,7 @@ namespace SelmeNix.Services
             }
             catch (Exception ex)
             {
+                Logger.Log($"Function: ApiService.PostVirusCheck - Error: {ex}");
                 return null;
             }
         }
@@ -251,6 +252,7 @@ namespace SelmeNix.Services
             }
             catch (Exception ex)
             {
+                Logger.Log($"Function: ApiService.PostVirusCheck_LockedFile - Error: {ex}");
                 return null;
             }
         }
@@ -278,6 +280,7 @@ namespace SelmeNix.Services
             }
             catch (Exception ex)
             {
+                Logger.Log($"Function: ApiService.PostVirusSha256 - Error: {ex}");
                 return null;
             }
         }
@@ -455,27 +458,24 @@ namespace SelmeNix.Services
         }
 
         /// <summary>
-        /// Values are escaped first and then sent as body parameters, so the server receives them
-        /// percent-encoded. Errors are ignored in silence, so callers get no success signal.
+        /// The four values go as one form body, which RestSharp encodes. Errors are logged, and
+        /// callers get no success signal.
         /// </summary>
         public async Task SetFeatureStatusesAsync(string appType, string pc_id, string feature, string onoff)
         {
             try
             {
-                string encodedAppType = Uri.EscapeDataString(appType);
-                string encodedPcId = Uri.EscapeDataString(pc_id);
-                string encodedFeature = Uri.EscapeDataString(feature);
-                string encodedOnoff = Uri.EscapeDataString(onoff);
                 var request = new RestRequest("agent/set-feature", Method.Post);
 
-                request.AddParameter("pc_id", encodedPcId, ParameterType.RequestBody);
-                request.AddParameter("feature", encodedFeature, ParameterType.RequestBody);
-                request.AddParameter("field1", encodedOnoff, ParameterType.RequestBody);
-                request.AddParameter("app_type", encodedAppType, ParameterType.RequestBody);
+                request.AddParameter("pc_id", pc_id, ParameterType.GetOrPost);
+                request.AddParameter("feature", feature, ParameterType.GetOrPost);
+                request.AddParameter("field1", onoff, ParameterType.GetOrPost);
+                request.AddParameter("app_type", appType, ParameterType.GetOrPost);
 
                 RestResponse response = await _client.ExecuteAsync(request);
                 if (!response.IsSuccessful)
                 {
+                    Logger.Log($"Function: ApiService.SetFeatureStatusesAsync - Error: {response.StatusCode} - {response.Content}");
                     return;
                 }
 
@@ -484,6 +484,7 @@ namespace SelmeNix.Services
             }
             catch (Exception ex)
             {
+                Logger.Log($"Function: ApiService.SetFeatureStatusesAsync - Error: {ex}");
             }
         }
 
