@@ -14,7 +14,7 @@ typedef struct {
     int dwMinorVersion;
     int dwBuildNumber;
     int dwPlatformId;
-    char szCSDVersion[128];
+    unsigned short szCSDVersion[128]; /* WCHAR */
 } OSVERSIONINFOEX;
 
 int RtlGetVersion(OSVERSIONINFOEX *versionInfo)

@@ -15,10 +15,10 @@ namespace SelmeNix.Utils
     partial class Systems
     {
         /// <summary>
-        /// Must match the native layout; RtlGetVersion reads dwOSVersionInfoSize to tell which
-        /// struct version it was given.
+        /// Must match the native layout, whose szCSDVersion is 128 wide characters; RtlGetVersion
+        /// reads dwOSVersionInfoSize to tell which struct version it was given.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct OSVERSIONINFOEX
         {
             public int dwOSVersionInfoSize;
