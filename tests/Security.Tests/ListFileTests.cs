@@ -14,15 +14,15 @@ public class ListFileTests : AgentTest
         File.WriteAllLines(BlackListFile.GetUserBlacklistFilePath("pefile"), new[] { "userBlack" });
         var saasWhitelist = new HashSet<string> { "saasWhite" };
         var saasBlacklist = new HashSet<string> { "saasBlack" };
-        // ExeFileCheckerModel hands one user set to both checks.
-        var userSet = new HashSet<string>();
+        var userWhitelist = new HashSet<string>();
+        var userBlacklist = new HashSet<string>();
 
-        Assert.Equal(LoadWhiteStatus.InUserBlackList, BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userSet, "pefile", "userBlack"));
-        Assert.Equal(LoadWhiteStatus.NotInWhiteList, WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userSet, "pefile", "userBlack"));
-        Assert.Equal(LoadWhiteStatus.InSaasWhiteList, WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userSet, "pefile", "saasWhite"));
-        Assert.Equal(LoadWhiteStatus.InUserWhiteList, WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userSet, "pefile", "userWhite"));
-        Assert.Equal(LoadWhiteStatus.NotInWhiteList, BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userSet, "pefile", "userWhite"));
-        Assert.Equal(LoadWhiteStatus.InSaasBlackList, BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userSet, "pefile", "saasBlack"));
+        Assert.Equal(LoadWhiteStatus.InUserBlackList, BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", "userBlack"));
+        Assert.Equal(LoadWhiteStatus.NotInWhiteList, WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", "userBlack"));
+        Assert.Equal(LoadWhiteStatus.InSaasWhiteList, WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", "saasWhite"));
+        Assert.Equal(LoadWhiteStatus.InUserWhiteList, WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", "userWhite"));
+        Assert.Equal(LoadWhiteStatus.NotInWhiteList, BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", "userWhite"));
+        Assert.Equal(LoadWhiteStatus.InSaasBlackList, BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", "saasBlack"));
     }
 
     [Fact]

@@ -64,6 +64,7 @@ namespace SelmeNix.ViewModels
         private HashSet<string> saasWhitelist = new HashSet<string>();
         private HashSet<string> saasBlacklist = new HashSet<string>();
         private HashSet<string> userWhitelist = new HashSet<string>();
+        private HashSet<string> userBlacklist = new HashSet<string>();
         public ExeFileCheckerModel(string companyName, ApiService apiService)
         {
             _waitingExes = new ConcurrentDictionary<string, bool>();
@@ -74,7 +75,6 @@ namespace SelmeNix.ViewModels
         public async Task LoadWhitelist()
         {
             var saasWhiteList_org = new HashSet<string>(saasWhitelist);
-            saasWhitelist.Clear();
 
             StringBuilder sList = new StringBuilder();
             int repeatCount = 0;
@@ -89,6 +89,8 @@ namespace SelmeNix.ViewModels
 
             if (saasWhitelists != null)
             {
+                // Cleared only once the cloud has answered: a failed reload keeps the last list.
+                saasWhitelist.Clear();
                 foreach (var item in saasWhitelists)
                 {
                     if (item.Text_Data != null)
@@ -108,7 +110,6 @@ namespace SelmeNix.ViewModels
         public async Task LoadBlacklist()
         {
             var saasBlackList_org = new HashSet<string>(saasBlacklist);
-            saasBlacklist.Clear();
 
             StringBuilder sList = new StringBuilder();
             int repeatCount = 0;
@@ -123,6 +124,7 @@ namespace SelmeNix.ViewModels
 
             if (saasBlacklists != null)
             {
+                saasBlacklist.Clear();
                 foreach (var item in saasBlacklists)
                 {
                     if (item.Text_Data != null)
@@ -136,7 +138,7 @@ namespace SelmeNix.ViewModels
             }
 
             var elementsLeft = saasBlackList_org.Except(saasBlacklist);
-            BlackListFile.LoadUserBlacklist_DeleteIfNeeded(userWhitelist, "pefile", elementsLeft);
+            BlackListFile.LoadUserBlacklist_DeleteIfNeeded(userBlacklist, "pefile", elementsLeft);
         }
 
         public async Task StartProcessChecking()
@@ -188,7 +190,7 @@ namespace SelmeNix.ViewModels
         {
             try
             {
-                Process process = Process.GetProcessById(pid);
+                using Process process = Process.GetProcessById(pid);
                 if (process.HasExited)
                 {
                     return null;
@@ -229,14 +231,14 @@ namespace SelmeNix.ViewModels
 
         private static void SuspendProcess(string name, int pid)
         {
-            Process process = Process.GetProcessById(pid);
+            using Process process = Process.GetProcessById(pid);
             int hResult = NtSuspendProcess(process.Handle);
             Logger.Log($"Process {name} {pid} has been suspended.");
         }
 
         private static void ResumeProcess(string name, int pid)
         {
-            Process process = Process.GetProcessById(pid);
+            using Process process = Process.GetProcessById(pid);
             if (process == null)
             {
                 return;
@@ -250,10 +252,19 @@ namespace SelmeNix.ViewModels
             string processName = e.NewEvent.Properties["ProcessName"].Value.ToString();
             int processId = Convert.ToInt32(e.NewEvent.Properties["ProcessID"].Value);
 
-            DetectProcessStarted(processId, processName);
+            try
+            {
+                // A process that exits, or a file that goes, while it is checked throws: that is
+                // logged here, and does not end the agent.
+                await DetectProcessStarted(processId, processName);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"Function: ExeFileCheckerModel.{nameof(DetectProcessStarted)} - Error: {ex.ToString()}");
+            }
         }
 
-        public async void DetectProcessStarted(int processId, string processName)
+        public async Task DetectProcessStarted(int processId, string processName)
         {
             if (processName != "lac_win_installer.exe" &&
                 !processName.EndsWith("RuntimeBroker.exe", StringComparison.OrdinalIgnoreCase) &&
@@ -306,7 +317,7 @@ namespace SelmeNix.ViewModels
                         return;
                     }
 
-                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userWhitelist, "pefile", fileHashString);
+                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
                     Logger.Log($"ExeChecker BlackList: {fileHashString} -> {ss}");
                     if (ss != LoadWhiteStatus.NotInWhiteList)
                     {
@@ -407,7 +418,7 @@ namespace SelmeNix.ViewModels
                         return;
                     }
 
-                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userWhitelist, "pefile", fileHashString);
+                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
                     Logger.Log($"ExeChecker BlackList: {fileHashString} -> {ss}");
                     if (ss != LoadWhiteStatus.NotInWhiteList)
                     {
@@ -509,7 +520,7 @@ namespace SelmeNix.ViewModels
                         return;
                     }
 
-                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userWhitelist, "pefile", fileHashString);
+                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
                     Logger.Log($"ExeChecker BlackList: {fileHashString} -> {ss}");
                     if (ss != LoadWhiteStatus.NotInWhiteList)
                     {
@@ -657,7 +668,8 @@ namespace SelmeNix.ViewModels
 
                     return isBenign;
                 }
-                return true;
+                // No verdict from the cloud: the file is not taken as benign.
+                return false;
             }
             catch (Exception ex)
             {
@@ -666,7 +678,7 @@ namespace SelmeNix.ViewModels
                     ShowNotification("Failed to check exe file.", "Error checking file: " + ex.Message);
                 });
 
-                return true;
+                return false;
             }
         }
 
@@ -694,7 +706,8 @@ namespace SelmeNix.ViewModels
 
                     return isBenign;
                 }
-                return true;
+                // No verdict from the cloud: the file is not taken as benign.
+                return false;
             }
             catch (Exception ex)
             {
@@ -703,7 +716,7 @@ namespace SelmeNix.ViewModels
                     ShowNotification("Failed to check exe file.", "Error checking file: " + ex.Message);
                 });
 
-                return true;
+                return false;
             }
         }
 
@@ -761,15 +774,21 @@ namespace SelmeNix.ViewModels
 
         private void ShowNotification(string title, string message)
         {
-            using (var notifyIcon = new NotifyIcon())
+            var icon = new System.Drawing.Icon("logo.ico");
+            var notifyIcon = new NotifyIcon();
+            notifyIcon.Icon = icon;
+            notifyIcon.Text = Const.programName;
+            notifyIcon.Visible = true;
+            notifyIcon.BalloonTipText = message;
+            notifyIcon.BalloonTipTitle = title;
+            notifyIcon.ShowBalloonTip(3000);  // Show the notification for 3 seconds
+            // Both go once those 3 seconds are up: disposed at once, the tray icon took its balloon
+            // with it.
+            Task.Delay(3000).ContinueWith(_ =>
             {
-                notifyIcon.Icon = new System.Drawing.Icon("logo.ico");
-                notifyIcon.Text = Const.programName;
-                notifyIcon.Visible = true;
-                notifyIcon.BalloonTipText = message;
-                notifyIcon.BalloonTipTitle = title;
-                notifyIcon.ShowBalloonTip(3000);  // Show the notification for 3 seconds
-            }
+                notifyIcon.Dispose();
+                icon.Dispose();
+            });
         }
 
         private string ComputeFileHashString(string filePath)
