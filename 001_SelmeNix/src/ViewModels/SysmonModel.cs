@@ -104,15 +104,21 @@ namespace SelmeNix.ViewModels
 
         private void ShowNotification(string title, string message)
         {
-            using (var notifyIcon = new NotifyIcon())
+            var icon = new Icon("logo.ico");
+            var notifyIcon = new NotifyIcon();
+            notifyIcon.Icon = icon;
+            notifyIcon.Text = Const.programName;
+            notifyIcon.Visible = true;
+            notifyIcon.BalloonTipText = message;
+            notifyIcon.BalloonTipTitle = title;
+            notifyIcon.ShowBalloonTip(3000); // Show notification for 3 seconds
+            // Both go once those 3 seconds are up: disposed at once, the tray icon took its balloon
+            // with it.
+            Task.Delay(3000).ContinueWith(_ =>
             {
-                notifyIcon.Icon = new Icon("logo.ico");
-                notifyIcon.Text = Const.programName;
-                notifyIcon.Visible = true;
-                notifyIcon.BalloonTipText = message;
-                notifyIcon.BalloonTipTitle = title;
-                notifyIcon.ShowBalloonTip(3000); // Show notification for 3 seconds
-            }
+                notifyIcon.Dispose();
+                icon.Dispose();
+            });
         }
 
         public async Task StartProcess()
@@ -148,26 +154,34 @@ namespace SelmeNix.ViewModels
             Logger.Log("Sysmon Listen Stopped");
         }
 
+        // Events are handled on several threads at once, so the cache and its files are reached
+        // under one lock.
         private bool IsDuplicate(string value, int eventId)
         {
-            RemoveExpiredEntries(eventId);
-            if (!duplicateValues.ContainsKey(eventId))
-                duplicateValues[eventId] = new Dictionary<string, DateTime>();
+            lock (duplicateValues)
+            {
+                RemoveExpiredEntries(eventId);
+                if (!duplicateValues.ContainsKey(eventId))
+                    duplicateValues[eventId] = new Dictionary<string, DateTime>();
 
-            return duplicateValues[eventId].TryGetValue(value, out _);
+                return duplicateValues[eventId].TryGetValue(value, out _);
+            }
         }
 
         private void AddCheckDuplicate(string value, int eventId)
         {
             var now = DateTime.UtcNow;
 
-            if (!duplicateValues.ContainsKey(eventId))
-                return;
+            lock (duplicateValues)
+            {
+                if (!duplicateValues.ContainsKey(eventId))
+                    return;
 
-            duplicateValues[eventId][value] = now;
+                duplicateValues[eventId][value] = now;
 
-            // Save to file with timestamp
-            AppendToFile(value, now, eventId);
+                // Save to file with timestamp
+                AppendToFile(value, now, eventId);
+            }
         }
 
         private void AppendToFile(string sha256, DateTime timestamp, int eventId)
@@ -370,7 +384,7 @@ namespace SelmeNix.ViewModels
                 var dataElements = eventElement.SelectSingleNode($"{nameSpace}:EventData", nsmgr);
 
                 var originalFilename = eventDoc.SelectSingleNode($"//{nameSpace}:Event/{nameSpace}:EventData/{nameSpace}:Data[@Name='OriginalFileName']", nsmgr)?.InnerText;
-                if (whitelistOriginalFileNameDefault.Contains(originalFilename))
+                if (whitelistOriginalFileNameDefault.Contains(originalFilename, StringComparer.OrdinalIgnoreCase))
                 {
                     return;
                 }
@@ -428,7 +442,6 @@ namespace SelmeNix.ViewModels
                             $"<Data Name=\"CurrentDirectory\">{currentDirectory}</Data>\r\n" +
                             $"<Data Name=\"User\">{user}</Data>\r\n" +
                             $"<Data Name=\"ParentImage\">{parentImage}</Data>\r\n" +
-                            $"<Data Name=\"ParentCommandLine\">{commandLine}</Data>\r\n" +
                             $"<Data Name=\"ParentUser\">{parentUser}</Data>\r\n" +
                             $"<Data Name=\"ParentCommandLine\">{parentCommandLine}</Data>";
 
@@ -452,7 +465,13 @@ namespace SelmeNix.ViewModels
                                     try
                                     {
                                         var parsedPID = int.Parse(processId);
-                                        Process processKill = Process.GetProcessById(parsedPID);
+                                        using Process processKill = Process.GetProcessById(parsedPID);
+                                        // The classifier takes a while: if the flagged process has ended
+                                        // meanwhile, its ID may now name another program, which is spared.
+                                        if (!string.Equals(processKill.MainModule?.FileName, image, StringComparison.OrdinalIgnoreCase))
+                                        {
+                                            throw new ArgumentException($"Process {parsedPID} no longer runs {image}.");
+                                        }
 
                                         processKill.Kill();
 
@@ -483,8 +502,9 @@ namespace SelmeNix.ViewModels
                 }
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Log($"Function: SysmonEventLogEventRead - Error: {ex}");
             }
         }
 
