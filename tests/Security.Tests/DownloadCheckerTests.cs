@@ -22,9 +22,8 @@ public class DownloadCheckerTests : AgentTest
         File.WriteAllText(LicenseService.GetLicenseFilePath(), "{\"companyName\":\"Acme\"}");
         var checker = new DownloadCheckerModel("Acme", new ApiService("token"));
         await checker.LoadWhitelist();
-        // IsTemporaryFile skips paths holding "tmp" or "part", so the folder is under the home folder.
-        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SelmeNixScan" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
+        // The folder's path holds "tmp": only a file's extension marks a download in progress.
+        string folder = Directory.CreateTempSubdirectory("scan").FullName;
         try
         {
             // StartProcessChecking watches every fixed drive, and on Linux the watcher on "/" fails

@@ -116,7 +116,6 @@ namespace SelmeNix.ViewModels
         public async Task LoadWhitelist()
         {
             var saasWhiteList_org = new HashSet<string>(saasWhitelist);
-            saasWhitelist.Clear();
             var whitelist = await _apiService.GetWhitelistDataAsync("antivirus", 1000, "application");
             var sList = new StringBuilder();
             int repeatCount = 0;
@@ -128,6 +127,8 @@ namespace SelmeNix.ViewModels
             }
             if (whitelist != null)
             {
+                // Cleared only once the cloud has answered: a failed reload keeps the last list.
+                saasWhitelist.Clear();
                 foreach (var item in whitelist)
                 {
                     if (item.Text_Data != null)
@@ -269,10 +270,13 @@ namespace SelmeNix.ViewModels
             {
                 if ((DateTime.Now - lastTime).TotalMilliseconds < 500) return;                
             }
-            _recentlyProcessedFiles[filePath] = DateTime.Now;
+            var seenAt = DateTime.Now;
+            _recentlyProcessedFiles[filePath] = seenAt;
 
 
             await Task.Delay(500);
+            // Past those 500 ms the entry skips nothing more, so it goes unless a later event set it.
+            _recentlyProcessedFiles.TryRemove(new KeyValuePair<string, DateTime>(filePath, seenAt));
             if (!File.Exists(filePath)) return;
 
              await ProcessFileAsync(filePath);
@@ -280,9 +284,11 @@ namespace SelmeNix.ViewModels
 
         private static bool IsTemporaryFile(string filePath)
         {
-            return filePath.Contains("tmp", StringComparison.OrdinalIgnoreCase) ||
-                   filePath.Contains("crdownload", StringComparison.OrdinalIgnoreCase) ||
-                   filePath.Contains("part", StringComparison.OrdinalIgnoreCase);
+            // Only the extension tells a download in progress: a folder or name may hold these too.
+            string extension = Path.GetExtension(filePath);
+            return extension.Contains("tmp", StringComparison.OrdinalIgnoreCase) ||
+                   extension.Contains("crdownload", StringComparison.OrdinalIgnoreCase) ||
+                   extension.Contains("part", StringComparison.OrdinalIgnoreCase);
 
         }
 
@@ -380,7 +386,8 @@ namespace SelmeNix.ViewModels
         {
             try
             {
-                using (var stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                // Sharing nothing, the open fails while a browser still has the file open to write it.
+                using (var stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
                     // We don't actually need to read the file, just need to check we can open it.
                     return true;
@@ -438,16 +445,22 @@ namespace SelmeNix.ViewModels
 
         private void ShowNotification(string title, string message)
         {
-            using (NotifyIcon notifyIcon = new NotifyIcon())
-            {
-                notifyIcon.Icon = new Icon("logo.ico");
-                notifyIcon.Text = Const.programName;
-                notifyIcon.Visible = true;
-                notifyIcon.BalloonTipText = message; // Display the message
-                notifyIcon.BalloonTipTitle = title; // Display the title
+            Icon icon = new Icon("logo.ico");
+            NotifyIcon notifyIcon = new NotifyIcon();
+            notifyIcon.Icon = icon;
+            notifyIcon.Text = Const.programName;
+            notifyIcon.Visible = true;
+            notifyIcon.BalloonTipText = message; // Display the message
+            notifyIcon.BalloonTipTitle = title; // Display the title
 
-                notifyIcon.ShowBalloonTip(3000); // Show the notification for 3 seconds
-            }
+            notifyIcon.ShowBalloonTip(3000); // Show the notification for 3 seconds
+            // Both go once those 3 seconds are up: disposed at once, the tray icon took its balloon
+            // with it.
+            Task.Delay(3000).ContinueWith(_ =>
+            {
+                notifyIcon.Dispose();
+                icon.Dispose();
+            });
         }
         public event PropertyChangedEventHandler PropertyChanged;
 
