@@ -38,6 +38,9 @@ public class UrlCheckerTests : AgentTest
         File.WriteAllText(LicenseService.GetLicenseFilePath(), "{\"companyName\":\"Acme\"}");
         var checker = new UrlCheckerModel("Acme", new ApiService("token"));
         await checker.LoadBlacklist();
+        // A reload that the cloud fails keeps the last blacklist.
+        cloud.Answer("blacklist/display", "", 500);
+        await checker.LoadBlacklist();
         // On Linux the registry's PAC setting fails after the proxy and the PAC server have started.
         await checker.StartProcess();
 

@@ -253,7 +253,6 @@ namespace SelmeNix.ViewModels
         public async Task LoadWhitelist()
         {
             HashSet<string> saasWhiteList_org = new HashSet<string>(saasWhiteList);
-            saasWhiteList.Clear();
             StringBuilder sList = new StringBuilder();
             int repeatCount = 0;
             var whitelistResponse = await _apiService.GetWhitelistDataAsync("phishing", 1000, "application");
@@ -268,6 +267,8 @@ namespace SelmeNix.ViewModels
                 rwLock.EnterWriteLock(); // Acquire exclusive lock
                 try
                 {
+                    // Cleared only once the cloud has answered: a failed reload keeps the last list.
+                    saasWhiteList.Clear();
                     foreach (var item in whitelistResponse)
                     {
                         try
@@ -292,13 +293,20 @@ namespace SelmeNix.ViewModels
             }
             IEnumerable<string> _removedItems = saasWhiteList_org.Except(saasWhiteList);
             // Read user whitelist file
-            WhiteListFile.LoadUserWhitelist_DeleteIfNeeded(userWhiteList, "url", _removedItems);
+            rwLock.EnterWriteLock();
+            try
+            {
+                WhiteListFile.LoadUserWhitelist_DeleteIfNeeded(userWhiteList, "url", _removedItems);
+            }
+            finally
+            {
+                rwLock.ExitWriteLock();
+            }
         }
         // --- Load Blacklist from API into memory ---
         public async Task LoadBlacklist()
         {
             HashSet<string> saasBlackList_org = new HashSet<string>(saasBlackList);
-            saasBlackList.Clear();
             StringBuilder sList = new StringBuilder();
             int repeatCount = 0;
             var blacklistResponse = await _apiService.GetBlacklistDataAsync("phishing", 1000, "application");
@@ -313,6 +321,7 @@ namespace SelmeNix.ViewModels
                 rwLock.EnterWriteLock(); // Acquire exclusive lock
                 try
                 {
+                    saasBlackList.Clear();
                     foreach (var item in blacklistResponse)
                     {
                         try
@@ -580,7 +589,7 @@ namespace SelmeNix.ViewModels
                 }
                 string domain = GetDomainPart(e.HttpClient.Request.Url);
                 // Check Blacklist
-                if (saasBlackList.Contains(domain))
+                if (IsListed(saasBlackList, domain))
                 {
                     e.Ok(blockPage, new List<HttpHeader>
                             {
@@ -588,7 +597,7 @@ namespace SelmeNix.ViewModels
                             });
                     return;
                 }
-                if (userWhiteList.Contains(domain))
+                if (IsListed(userWhiteList, domain))
                 {
                     return;
                 }
@@ -596,7 +605,7 @@ namespace SelmeNix.ViewModels
                 {
                     await System.Threading.Tasks.Task.Delay(100);
                 }
-                if(saasWhiteList.Contains(domain))
+                if(IsListed(saasWhiteList, domain))
                 {
                     return;
                 }
@@ -613,6 +622,22 @@ namespace SelmeNix.ViewModels
                             });
                     return;
                 }
+            }
+        }
+
+        /// <summary>
+        /// The lists are read under the reader lock, as a reload may be writing them.
+        /// </summary>
+        private bool IsListed(HashSet<string> list, string domain)
+        {
+            rwLock.EnterReadLock();
+            try
+            {
+                return list.Contains(domain);
+            }
+            finally
+            {
+                rwLock.ExitReadLock();
             }
         }
 
@@ -647,7 +672,15 @@ namespace SelmeNix.ViewModels
                     }
                     
                     WhiteListFile.SaveItemToUserWhitelist(url, "url");
-                    userWhiteList.Add(url);
+                    rwLock.EnterWriteLock();
+                    try
+                    {
+                        userWhiteList.Add(url);
+                    }
+                    finally
+                    {
+                        rwLock.ExitWriteLock();
+                    }
                     return false;
 
                 }
