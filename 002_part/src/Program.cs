@@ -21,7 +21,7 @@ class Program
 
         string appName = args[0];
         string appVersion = args[1];
-        string pathToPSOrBatOrEXE = args[2];
+        string supportFileName = args[2];
 
 
         string programFilesPath = Path.Combine(
@@ -37,8 +37,8 @@ class Program
         );
 
         // "none" means no support step; an empty path stands for that in later checks.
-        string exePath = pathToPSOrBatOrEXE != "none"
-            ? Path.Combine(programFilesPath, "Versions", appVersion, "UpdateSupport", pathToPSOrBatOrEXE)
+        string supportFilePath = supportFileName != "none"
+            ? Path.Combine(programFilesPath, "Versions", appVersion, "UpdateSupport", supportFileName)
             : "";
 
         string versionsPath = Path.Combine(programFilesPath, "Versions");
@@ -47,7 +47,7 @@ class Program
         // GetFullPath resolves ".." in the version or support argument, so a value that climbs out
         // of Versions fails the prefix check and nothing is copied or run.
         if (!IsInsideFolder(sourcePath, versionsPath) ||
-            (exePath != "" && (!IsInsideFolder(supportPath, versionsPath) || !IsInsideFolder(exePath, supportPath))))
+            (supportFilePath != "" && (!IsInsideFolder(supportPath, versionsPath) || !IsInsideFolder(supportFilePath, supportPath))))
         {
             Console.WriteLine("Error: invalid version or update support path.");
             return;
@@ -62,20 +62,20 @@ class Program
             // executable can stay locked and make CopyTo throw.
             CopyFilesRecursively(sourcePath, programFilesPath);
 
-            if(exePath != ""){
+            if(supportFilePath != ""){
                 // The extension check is case-sensitive, so a name like "Setup.EXE" matches no
                 // branch and nothing runs, though the restart still happens.
-                if (pathToPSOrBatOrEXE.EndsWith(".exe"))
+                if (supportFileName.EndsWith(".exe"))
                 {
-                    RunExecutable(exePath);
+                    RunExecutable(supportFilePath);
                 }
-                else if (pathToPSOrBatOrEXE.EndsWith(".ps1"))
+                else if (supportFileName.EndsWith(".ps1"))
                 {
-                    RunPowerShellScript(exePath);
+                    RunPowerShellScript(supportFilePath);
                 }
-                else if (pathToPSOrBatOrEXE.EndsWith(".bat"))
+                else if (supportFileName.EndsWith(".bat"))
                 {
-                    RunBatchFile(exePath);
+                    RunBatchFile(supportFilePath);
                 }
             }            
 
@@ -145,7 +145,6 @@ class Program
     }
     static void RunExecutable(string exePath)
     {
-        //method to exe runs
         if (File.Exists(exePath))
         {
             var processStartInfo = new ProcessStartInfo
