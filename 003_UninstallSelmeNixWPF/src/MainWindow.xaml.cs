@@ -93,13 +93,15 @@ rmdir /s /q ""{currentDirectory}""
             switch (step)
             {
                 case 1:
-                    StepContent.Content = new Step1();
-                    ((Step1)StepContent.Content).CancelButton.Click += CancelButton_Click;
-                    ((Step1)StepContent.Content).UninstallFinished += FinishUninstalling;
+                    Step1 step1 = new Step1();
+                    StepContent.Content = step1;
+                    step1.CancelButton.Click += CancelButton_Click;
+                    step1.UninstallFinished += FinishUninstalling;
                     break;
                 case 2:
-                    StepContent.Content = new Step2();
-                    ((Step2)StepContent.Content).CloseButton.Click += CloseButton_Click;
+                    Step2 step2 = new Step2();
+                    StepContent.Content = step2;
+                    step2.CloseButton.Click += CloseButton_Click;
                     break;
             }
         }

@@ -92,7 +92,7 @@ public partial class Step1 : UserControl
             // NullReferenceException, which the catch below reports.
             PostLoginDto? obj = JsonConvert.DeserializeObject<PostLoginDto>(result);
             string? access_token = obj!.access_token;
-            string? companyName = obj!.company_name;
+            string? companyName = obj.company_name;
 
             if (string.IsNullOrWhiteSpace(access_token))
             {
