@@ -136,7 +136,7 @@ namespace SelmeNix.Services
                 }
 
                 // Deserialize and return token/content
-                var postLoginDto = JsonConvert.DeserializeObject<SelmeNix.Models.PostLoginDto>(response.Content);
+                var postLoginDto = JsonConvert.DeserializeObject<PostLoginDto>(response.Content);
                 // This fails when the body is empty or the JSON literal null. It returns "" so
                 // callers can test one value for every kind of failure.
                 if (postLoginDto == null)
@@ -491,7 +491,7 @@ namespace SelmeNix.Services
         /// <summary>
         /// appType is escaped but never sent, so the request is the same for every app type.
         /// </summary>
-        public async Task<AgentVersionInfoDto> GeLatestVesionInfoAsync(string appType)
+        public async Task<AgentVersionInfoDto> GetLatestVersionInfoAsync(string appType)
         {
             try
             {
@@ -501,7 +501,7 @@ namespace SelmeNix.Services
                 RestResponse response = await _client.ExecuteAsync(request);
                 if (!response.IsSuccessful)
                 {
-                    Logger.Log($"Function: GeLatestVesionInfoAsync - Error: {response.StatusCode} - {response.Content}");
+                    Logger.Log($"Function: GetLatestVersionInfoAsync - Error: {response.StatusCode} - {response.Content}");
                     return null;
                 }
 
@@ -513,7 +513,7 @@ namespace SelmeNix.Services
             }
             catch (Exception ex)
             {
-                Logger.Log("Function: GeLatestVesionInfoAsync - Error: " + ex.ToString());
+                Logger.Log("Function: GetLatestVersionInfoAsync - Error: " + ex.ToString());
                 return null;
             }
         }
@@ -527,9 +527,7 @@ namespace SelmeNix.Services
             {
                 var request = new RestRequest($"saas/endpoint/add", Method.Post);
 
-                // The cast to object selects the AddParameter overload that takes an object value
-                // and a ParameterType.
-                request.AddParameter("pc_id", (object)Systems.GetPcId(), ParameterType.GetOrPost);
+                request.AddParameter("pc_id", Systems.GetPcId(), ParameterType.GetOrPost);
                 request.AddParameter("json_data", JsonConvert.SerializeObject(Systems.GetSystemInfo()), ParameterType.GetOrPost);
 
                 RestResponse response = await _client.ExecuteAsync(request);
@@ -571,7 +569,7 @@ namespace SelmeNix.Services
                     return "";
                 }
 
-                var newToken = JsonConvert.DeserializeObject<SelmeNix.Services.ApiService.NewToken>(response.Content);
+                var newToken = JsonConvert.DeserializeObject<NewToken>(response.Content);
                 // A body that parses to null throws here. The catch then returns "".
                 return newToken.Access_Token;
             }

@@ -19,7 +19,7 @@ namespace SelmeNix.Services
         {
             try
             {
-                AgentVersionInfoDto latest = await apiService.GeLatestVesionInfoAsync("application");
+                AgentVersionInfoDto latest = await apiService.GetLatestVersionInfoAsync("application");
                 if (latest == null || Version.Parse(latest.version) <= Version.Parse(Const.version))
                 {
                     return;

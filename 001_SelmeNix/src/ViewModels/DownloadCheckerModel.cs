@@ -329,8 +329,7 @@ namespace SelmeNix.ViewModels
                 if (!_allowedExtensions.Contains(extension)) return;
 
 
-                var bol = await WaitForFileDownloadAsync(filePath);
-                if (!bol)
+                if (!await WaitForFileDownloadAsync(filePath))
                 {
                     Logger.Log($"File {filePath} is still locked after waiting. Skipping.");
                     return;

@@ -232,7 +232,7 @@ namespace SelmeNix.ViewModels
         private static void SuspendProcess(string name, int pid)
         {
             using Process process = Process.GetProcessById(pid);
-            int hResult = NtSuspendProcess(process.Handle);
+            NtSuspendProcess(process.Handle);
             Logger.Log($"Process {name} {pid} has been suspended.");
         }
 
@@ -243,7 +243,7 @@ namespace SelmeNix.ViewModels
             {
                 return;
             }
-            int hResult = NtResumeProcess(process.Handle);
+            NtResumeProcess(process.Handle);
             Logger.Log($"Process {name} {pid} has been resumed.");
         }
 
@@ -305,9 +305,9 @@ namespace SelmeNix.ViewModels
 
                     Logger.Log($"Processing process: {processName} (PID: {processId}) - {filePath} - Hash: {fileHashString}");
 
-                    var ss = WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", fileHashString);
-                    Logger.Log($"ExeChecker WhiteList: {fileHashString} -> {ss}");
-                    if (ss != LoadWhiteStatus.NotInWhiteList)
+                    var listStatus = WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", fileHashString);
+                    Logger.Log($"ExeChecker WhiteList: {fileHashString} -> {listStatus}");
+                    if (listStatus != LoadWhiteStatus.NotInWhiteList)
                     {
                         Logger.Log($"The file {filePath} whitelist by cache.");
                         Logger.Log($"ExeCheck started: {processName} (PID: {processId}) - Hash: {fileHashString} SUCCESS, is in whitelist");
@@ -317,9 +317,9 @@ namespace SelmeNix.ViewModels
                         return;
                     }
 
-                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
-                    Logger.Log($"ExeChecker BlackList: {fileHashString} -> {ss}");
-                    if (ss != LoadWhiteStatus.NotInWhiteList)
+                    listStatus = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
+                    Logger.Log($"ExeChecker BlackList: {fileHashString} -> {listStatus}");
+                    if (listStatus != LoadWhiteStatus.NotInWhiteList)
                     {
                         Logger.Log($"The file {filePath} blacklist by cache.");
                         FileUnlocker.UnlockFile(filePath);
@@ -406,9 +406,9 @@ namespace SelmeNix.ViewModels
 
                     Logger.Log($"Processing process: {processName} (PID: {processId}) - {filePath} - Hash: {fileHashString}");
 
-                    var ss = WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", fileHashString);
-                    Logger.Log($"ExeChecker WhiteList: {fileHashString} -> {ss}");
-                    if (ss != LoadWhiteStatus.NotInWhiteList)
+                    var listStatus = WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", fileHashString);
+                    Logger.Log($"ExeChecker WhiteList: {fileHashString} -> {listStatus}");
+                    if (listStatus != LoadWhiteStatus.NotInWhiteList)
                     {
                         Logger.Log($"The file {filePath} whitelist by cache.");
                         Logger.Log($"ExeCheck started: {processName} (PID: {processId}) - Hash: {fileHashString} SUCCESS, is in whitelist");
@@ -418,9 +418,9 @@ namespace SelmeNix.ViewModels
                         return;
                     }
 
-                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
-                    Logger.Log($"ExeChecker BlackList: {fileHashString} -> {ss}");
-                    if (ss != LoadWhiteStatus.NotInWhiteList)
+                    listStatus = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
+                    Logger.Log($"ExeChecker BlackList: {fileHashString} -> {listStatus}");
+                    if (listStatus != LoadWhiteStatus.NotInWhiteList)
                     {
                         Logger.Log($"The file {filePath} blacklist by cache.");
                         FileUnlocker.UnlockFile(filePath);
@@ -508,9 +508,9 @@ namespace SelmeNix.ViewModels
 
                     Logger.Log($"Processing process: {processName} (PID: {processId}) - {filePath} - Hash: {fileHashString}");
 
-                    var ss = WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", fileHashString);
-                    Logger.Log($"ExeChecker WhiteList: {fileHashString} -> {ss}");
-                    if (ss != LoadWhiteStatus.NotInWhiteList)
+                    var listStatus = WhiteListFile.LoadWhiteList_AndCheck(saasWhitelist, userWhitelist, "pefile", fileHashString);
+                    Logger.Log($"ExeChecker WhiteList: {fileHashString} -> {listStatus}");
+                    if (listStatus != LoadWhiteStatus.NotInWhiteList)
                     {
                         Logger.Log($"The file {filePath} whitelist by cache.");
                         Logger.Log($"ExeCheck started: {processName} (PID: {processId}) - Hash: {fileHashString} SUCCESS, is in whitelist");
@@ -520,9 +520,9 @@ namespace SelmeNix.ViewModels
                         return;
                     }
 
-                    ss = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
-                    Logger.Log($"ExeChecker BlackList: {fileHashString} -> {ss}");
-                    if (ss != LoadWhiteStatus.NotInWhiteList)
+                    listStatus = BlackListFile.LoadBlackList_AndCheck(saasBlacklist, userBlacklist, "pefile", fileHashString);
+                    Logger.Log($"ExeChecker BlackList: {fileHashString} -> {listStatus}");
+                    if (listStatus != LoadWhiteStatus.NotInWhiteList)
                     {
                         Logger.Log($"The file {filePath} blacklist by cache.");
                         FileUnlocker.UnlockFile(filePath);

@@ -20,7 +20,7 @@ namespace SelmeNix.ViewModels
         private ApiService _apiService;
         private readonly object _fileLock = new object();
         private readonly Dictionary<int, int> _eventCounts = new Dictionary<int, int>();
-        private readonly string _hashLogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sysmon");
+        private readonly string _hashLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sysmon");
         private readonly Dictionary<int, Dictionary<string, DateTime>> duplicateValues = new();
         private readonly TimeSpan _retentionWindow = TimeSpan.FromDays(1); // Retain data for 1 day
         private List<ApiService.WhitelistItem> whitelistItems = new List<ApiService.WhitelistItem>();
@@ -68,9 +68,9 @@ namespace SelmeNix.ViewModels
             _apiService = apiService;
             _companyName = companyName;
 
-            if (!Directory.Exists(_hashLogFile))
+            if (!Directory.Exists(_hashLogFolder))
             {
-                Directory.CreateDirectory(_hashLogFile);
+                Directory.CreateDirectory(_hashLogFolder);
             }
 
             LoadAndCleanHashCacheFromFile(1);
@@ -186,7 +186,7 @@ namespace SelmeNix.ViewModels
 
         private void AppendToFile(string sha256, DateTime timestamp, int eventId)
         {
-            var fileName = Path.Combine(_hashLogFile, $"Sysmon_Events_{eventId}.txt");
+            var fileName = Path.Combine(_hashLogFolder, $"Sysmon_Events_{eventId}.txt");
 
             File.AppendAllText(fileName, $"{sha256},{timestamp:O}{Environment.NewLine}");
         }
@@ -219,7 +219,7 @@ namespace SelmeNix.ViewModels
             var now = DateTime.UtcNow;
             var updatedLines = new List<string>();
             var removedValues = new List<string>();
-            var filename = Path.Combine(_hashLogFile, $"Sysmon_Events_{eventId}.txt");
+            var filename = Path.Combine(_hashLogFolder, $"Sysmon_Events_{eventId}.txt");
 
             if (!duplicateValues.ContainsKey(eventId))
                 return;
@@ -368,20 +368,8 @@ namespace SelmeNix.ViewModels
                 eventDoc.LoadXml(arg.EventRecord.ToXml());
 
                 var eventElement = eventDoc.DocumentElement;
-                var sb = new StringBuilder();
-                var sw = new XmlWriterSettings()
-                {
-                    Indent = true,
-                    IndentChars = "  ", // 2 spaces
-                    NewLineChars = "\r\n",
-                    NewLineHandling = NewLineHandling.Replace,
-                    Encoding = Encoding.UTF8,
-                    OmitXmlDeclaration = false // set false if you want <?xml ...?> at the top
-                };
-
                 var nsmgr = new XmlNamespaceManager(eventDoc.NameTable);
                 nsmgr.AddNamespace(nameSpace, spaceUri);
-                var dataElements = eventElement.SelectSingleNode($"{nameSpace}:EventData", nsmgr);
 
                 var originalFilename = eventDoc.SelectSingleNode($"//{nameSpace}:Event/{nameSpace}:EventData/{nameSpace}:Data[@Name='OriginalFileName']", nsmgr)?.InnerText;
                 if (whitelistOriginalFileNameDefault.Contains(originalFilename, StringComparer.OrdinalIgnoreCase))
@@ -411,7 +399,6 @@ namespace SelmeNix.ViewModels
                                 duplicate = IsDuplicate(sha256Hash, arg.EventRecord.Id);
                             }
 
-                            var whitelistString = whitelistItems.ToList();
                             var whitelistStrings = whitelistItems.Select(item => item.Text_Data).ToArray();
 
                             if (duplicate || string.IsNullOrEmpty(sha256Hash) || whitelistStrings.Contains(sha256Hash))
@@ -536,7 +523,7 @@ namespace SelmeNix.ViewModels
 
         private void LoadAndCleanHashCacheFromFile(int eventId)
         {
-            var fileName = Path.Combine(_hashLogFile, $"Sysmon_Events_{eventId}.txt");
+            var fileName = Path.Combine(_hashLogFolder, $"Sysmon_Events_{eventId}.txt");
 
             if (!File.Exists(fileName))
                 return;

@@ -547,7 +547,7 @@ namespace SelmeNix.ViewModels
         {
             try
             {
-                var p = GetProcessBySessionId((int)e.HttpClient.ProcessId.Value);
+                var p = GetProcessById(e.HttpClient.ProcessId.Value);
 
                 var currentProcessName = "";
 
@@ -565,11 +565,11 @@ namespace SelmeNix.ViewModels
             }
         }
 
-        private Process GetProcessBySessionId(int sessionId)
+        private Process GetProcessById(int processId)
         {
             var allProcesses = Process.GetProcesses();
 
-            return allProcesses.FirstOrDefault(p => p.Id == sessionId);
+            return allProcesses.FirstOrDefault(p => p.Id == processId);
         }
 
         // --- Multi-Thread Proxy Request Handling ---
@@ -611,10 +611,10 @@ namespace SelmeNix.ViewModels
                 }
 
                 _waitingUrls.TryAdd(domain, true);
-                bool isPhising = await CheckUrl(domain, this.companyName);
+                bool isPhishing = await CheckUrl(domain, this.companyName);
                 bool removed;
                 _waitingUrls.TryRemove(domain, out removed);
-                if (isPhising)
+                if (isPhishing)
                 {
                     e.Ok(blockPage, new List<HttpHeader>
                             {
@@ -653,10 +653,10 @@ namespace SelmeNix.ViewModels
                 //API Key
                 var companyApiKey = "YOUR_COMPANY_API_KEY";
 
-                object systemSecretKey = Utils.Systems.GetSystemInfo();
+                object systemInfo = Utils.Systems.GetSystemInfo();
 
                 SelmeNix.Utils.Logger.Log("Url checker domain: " + url);
-                UrlCheckDto checkUrl = await _apiService.GetAiPhishing(companyApiKey, url, companyName, systemSecretKey);
+                UrlCheckDto checkUrl = await _apiService.GetAiPhishing(companyApiKey, url, companyName, systemInfo);
                 if (checkUrl != null)
                 {
                     Url = checkUrl.url;
