@@ -365,7 +365,7 @@ namespace SelmeNix.ViewModels
 
                 File.Delete(filePath);
                 Logger.Log($"Deleted {filePath}");
-                ShowNotification("File Deleted", $"The file {Path.GetFileName(filePath)} was deleted due to safety concerns.");
+                TrayNotification.Show("File Deleted", $"The file {Path.GetFileName(filePath)} was deleted due to safety concerns.");
             }
             catch (UnauthorizedAccessException e)
             {
@@ -440,26 +440,6 @@ namespace SelmeNix.ViewModels
                 return isSafe;
             }
             return true;
-        }
-
-        private void ShowNotification(string title, string message)
-        {
-            Icon icon = new Icon("logo.ico");
-            NotifyIcon notifyIcon = new NotifyIcon();
-            notifyIcon.Icon = icon;
-            notifyIcon.Text = Const.programName;
-            notifyIcon.Visible = true;
-            notifyIcon.BalloonTipText = message; // Display the message
-            notifyIcon.BalloonTipTitle = title; // Display the title
-
-            notifyIcon.ShowBalloonTip(3000); // Show the notification for 3 seconds
-            // Both go once those 3 seconds are up: disposed at once, the tray icon took its balloon
-            // with it.
-            Task.Delay(3000).ContinueWith(_ =>
-            {
-                notifyIcon.Dispose();
-                icon.Dispose();
-            });
         }
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -288,14 +288,14 @@ namespace SelmeNix.ViewModels
                     {
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("File Size Limit Exceeded", $"File {filePath} exceeds the 500MB size limit and will not be checked.");
+                            TrayNotification.Show("File Size Limit Exceeded", $"File {filePath} exceeds the 500MB size limit and will not be checked.");
                         });
                         return;
                     }
 
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        ShowNotification("Check Excel file Starting", $"Please wait a moment while we check the sheet file {filePath}. The sheet file will be temporarily paused during this verification.");
+                        TrayNotification.Show("Check Excel file Starting", $"Please wait a moment while we check the sheet file {filePath}. The sheet file will be temporarily paused during this verification.");
                     });
 
                     SuspendProcess(processName, processId);
@@ -331,7 +331,7 @@ namespace SelmeNix.ViewModels
 
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("Malware Alert", $"Malware detected in {filePath}.");
+                            TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}.");
                         });
                         return;
                     }
@@ -353,7 +353,7 @@ namespace SelmeNix.ViewModels
 
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
+                            TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
                         });
 
                         Logger.Log($"ExeCheck finished: {processName} (PID: {processId}) - Hash: {fileHashString} FAILED, file is malware .. closing waiting process");
@@ -389,14 +389,14 @@ namespace SelmeNix.ViewModels
                     {
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("File Size Limit Exceeded", $"File {filePath} exceeds the 500MB size limit and will not be checked.");
+                            TrayNotification.Show("File Size Limit Exceeded", $"File {filePath} exceeds the 500MB size limit and will not be checked.");
                         });
                         return;
                     }
 
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        ShowNotification("Check Doc file Starting", $"Please wait a moment while we check the doc file {filePath}. The doc file will be temporarily paused during this verification.");
+                        TrayNotification.Show("Check Doc file Starting", $"Please wait a moment while we check the doc file {filePath}. The doc file will be temporarily paused during this verification.");
                     });
 
                     SuspendProcess(processName, processId);
@@ -432,7 +432,7 @@ namespace SelmeNix.ViewModels
 
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("Malware Alert", $"Malware detected in {filePath}.");
+                            TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}.");
                         });
                         return;
                     }
@@ -454,7 +454,7 @@ namespace SelmeNix.ViewModels
 
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
+                            TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
                         });
 
                         Logger.Log($"ExeCheck finished: {processName} (PID: {processId}) - Hash: {fileHashString} FAILED, file is malware .. closing waiting process");
@@ -491,14 +491,14 @@ namespace SelmeNix.ViewModels
                     {
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("File Size Limit Exceeded", $"File {filePath} exceeds the 500MB size limit and will not be checked.");
+                            TrayNotification.Show("File Size Limit Exceeded", $"File {filePath} exceeds the 500MB size limit and will not be checked.");
                         });
                         return;
                     }
 
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        ShowNotification("Check Process Starting", $"Please wait a moment while we check the exe file {filePath}. The process will be temporarily paused during this verification.");
+                        TrayNotification.Show("Check Process Starting", $"Please wait a moment while we check the exe file {filePath}. The process will be temporarily paused during this verification.");
                     });
 
                     SuspendProcess(processName, processId);
@@ -534,7 +534,7 @@ namespace SelmeNix.ViewModels
 
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("Malware Alert", $"Malware detected in {filePath}.");
+                            TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}.");
                         });
                         return;
                     }
@@ -556,7 +556,7 @@ namespace SelmeNix.ViewModels
 
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            ShowNotification("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
+                            TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
                         });
 
                         Logger.Log($"ExeCheck finished: {processName} (PID: {processId}) - Hash: {fileHashString} FAILED, file is malware .. closing waiting process");
@@ -675,7 +675,7 @@ namespace SelmeNix.ViewModels
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    ShowNotification("Failed to check exe file.", "Error checking file: " + ex.Message);
+                    TrayNotification.Show("Failed to check exe file.", "Error checking file: " + ex.Message);
                 });
 
                 return false;
@@ -713,7 +713,7 @@ namespace SelmeNix.ViewModels
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    ShowNotification("Failed to check exe file.", "Error checking file: " + ex.Message);
+                    TrayNotification.Show("Failed to check exe file.", "Error checking file: " + ex.Message);
                 });
 
                 return false;
@@ -762,7 +762,7 @@ namespace SelmeNix.ViewModels
                     File.Move(filePath, blockedFilePath);
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        ShowNotification("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
+                        TrayNotification.Show("Malware Alert", $"Malware detected in {filePath}. The file has been blocked and moved.");
                     });
                 }
             }
@@ -770,25 +770,6 @@ namespace SelmeNix.ViewModels
             {
                 Logger.Log($"Function: ExeFileCheckerModel.{nameof(BlockFile)} - Error: {ex.ToString()}");
             }
-        }
-
-        private void ShowNotification(string title, string message)
-        {
-            var icon = new System.Drawing.Icon("logo.ico");
-            var notifyIcon = new NotifyIcon();
-            notifyIcon.Icon = icon;
-            notifyIcon.Text = Const.programName;
-            notifyIcon.Visible = true;
-            notifyIcon.BalloonTipText = message;
-            notifyIcon.BalloonTipTitle = title;
-            notifyIcon.ShowBalloonTip(3000);  // Show the notification for 3 seconds
-            // Both go once those 3 seconds are up: disposed at once, the tray icon took its balloon
-            // with it.
-            Task.Delay(3000).ContinueWith(_ =>
-            {
-                notifyIcon.Dispose();
-                icon.Dispose();
-            });
         }
 
         private string ComputeFileHashString(string filePath)

@@ -101,26 +101,6 @@ namespace SelmeNix.ViewModels
             }
         }
 
-
-        private void ShowNotification(string title, string message)
-        {
-            var icon = new Icon("logo.ico");
-            var notifyIcon = new NotifyIcon();
-            notifyIcon.Icon = icon;
-            notifyIcon.Text = Const.programName;
-            notifyIcon.Visible = true;
-            notifyIcon.BalloonTipText = message;
-            notifyIcon.BalloonTipTitle = title;
-            notifyIcon.ShowBalloonTip(3000); // Show notification for 3 seconds
-            // Both go once those 3 seconds are up: disposed at once, the tray icon took its balloon
-            // with it.
-            Task.Delay(3000).ContinueWith(_ =>
-            {
-                notifyIcon.Dispose();
-                icon.Dispose();
-            });
-        }
-
         public async Task StartProcess()
         {
 
@@ -463,13 +443,13 @@ namespace SelmeNix.ViewModels
                                         processKill.Kill();
 
                                         statusProcessKilled = "Process terminated!";
-                                        ShowNotification("Monitor Process", "Process terminated!");
+                                        TrayNotification.Show("Monitor Process", "Process terminated!");
                                         await _apiService.PostLLMSaveLogs(arg.EventRecord.Id, XmlNodeToString(eventElement), "pending", "terminated", llmResponseJson);
                                     }
                                     catch (Exception ex)
                                     {
                                         statusProcessKilled = ex.Message ?? "";
-                                        ShowNotification("Monitor Process", ex.Message ?? "");
+                                        TrayNotification.Show("Monitor Process", ex.Message ?? "");
                                         await _apiService.PostLLMSaveLogs(arg.EventRecord.Id, XmlNodeToString(eventElement), "pending", "failure", llmResponseJson);
                                     }
                                 }
